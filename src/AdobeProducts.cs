@@ -301,21 +301,20 @@ public class AdobeProducts
                 }
 
                 var exeValue = product.Value.ExecutableFilePath ?? product.Value.InstallDir;
-                // A path containing "LanguagePacks" is cut just before its last letter, since idx2
-                // + 12 is one short of the word's 13 characters; e.g. "C:\App\LanguagePacks\x"
-                // becomes "C:\App\LanguagePack".
+                // A path containing "LanguagePacks" is cut after that word; e.g.
+                // "C:\App\LanguagePacks\x" becomes "C:\App\LanguagePacks".
                 var idx2 = exeValue?.IndexOf("LanguagePacks") ?? -1;
                 if (idx2 > 0)
                 {
-                    exeValue = exeValue.Substring(0, idx2 + 12);
+                    exeValue = exeValue.Substring(0, idx2 + 13);
                 }
 
-                // Everything from the first ".exe" on is dropped, so "C:\App\Photo.exe" becomes
-                // "C:\App\Photo"; a match at index 0 is left alone.
+                // Everything after the first ".exe" is dropped, so "C:\App\Photo.exe /x" becomes
+                // "C:\App\Photo.exe"; a match at index 0 is left alone.
                 var idx3 = exeValue?.IndexOf(@".exe") ?? -1;
                 if (idx3 > 0)
                 {
-                    exeValue = exeValue.Substring(0, idx3);
+                    exeValue = exeValue.Substring(0, idx3 + 4);
                 }
 
                 if (!string.IsNullOrEmpty(exeValue))
@@ -418,10 +417,8 @@ public class AdobeProducts
         string GetJson(string name)
             => doc.SelectSingleNode($"//descendant::record[col[1]=\"seti_value\"]/col[2]/{name}")?.InnerText;
 
-        // The query begins with "//", which searches from the document root rather than only under
-        // details.
         string GetDetail(string name)
-            => details.SelectSingleNode($"//descendant::preferencesKeyValue[KeyName=\"{name}\"]/Value")?.InnerText;
+            => details.SelectSingleNode($"descendant::preferencesKeyValue[KeyName=\"{name}\"]/Value")?.InnerText;
     }
 
     private string GetUcfPackagesFolder()
