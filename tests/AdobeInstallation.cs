@@ -8,7 +8,8 @@ namespace Zalbevan.Tests
     using Xunit;
 
     /// <summary>
-    /// Lays out the stand-in Adobe installation of stubs/adobe once and points ProgramFiles(x86) at it.
+    /// Lays out the stand-in Adobe installation of stubs/adobe once and points ProgramFiles(x86) at it,
+    /// and the plugins' data directories at a folder of its own.
     /// </summary>
     public sealed class AdobeInstallation : IDisposable
     {
@@ -20,6 +21,7 @@ namespace Zalbevan.Tests
         {
             Run("bash", Path.Combine(RepositoryDirectory, "stubs", "adobe", "install.sh"), this.Root);
             Environment.SetEnvironmentVariable("ProgramFiles(x86)", this.Root);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(this.Root, "data"));
         }
 
         public void Dispose() => Directory.Delete(this.Root, true);

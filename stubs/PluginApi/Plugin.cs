@@ -29,7 +29,7 @@ namespace Zalbevan
 
         public String GetPluginDataDirectory()
         {
-            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Zalbevan", "PluginData", this.GetType().Name);
+            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Zalbevan", "PluginData", this.GetType().Name);
             Directory.CreateDirectory(path);
             return path;
         }
