@@ -54,17 +54,18 @@ namespace Zalbevan
                 RedirectStandardError = true,
             };
             
-            var upiaProcess = Process.Start(processStartInfo);
+            using var upiaProcess = Process.Start(processStartInfo);
             if (upiaProcess == null)
             {
                 Tracer.Error($"Couldn't start UPIA");
                 return Failed(out errorCode);
             }
-            // Waiting before reading standard output can stall if the installer fills the pipe
-            // buffer, since nothing drains it meanwhile.
-            upiaProcess.WaitForExit();
-        
+            // Both pipes are drained while the installer runs, so a full pipe buffer cannot stall
+            // it; standard error is read and dropped.
+            upiaProcess.BeginErrorReadLine();
             var output = upiaProcess.StandardOutput.ReadToEnd();
+        
+            upiaProcess.WaitForExit();
 
             // Get the error code
             var matches = new Regex(@"\(([0-9]+)\)").Matches(output);

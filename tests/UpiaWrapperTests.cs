@@ -3,21 +3,22 @@ namespace Zalbevan.Tests
     using System;
     using System.IO;
     using System.IO.Compression;
+    using System.Threading.Tasks;
     using Xunit;
 
     /// <summary>Runs UpiaWrapper against stubs/managedplugininstaller, put where the code runs the installer.</summary>
     [Collection(nameof(AdobeInstallation))]
     public sealed class UpiaWrapperTests : IDisposable
     {
+        private const String Installer = "/Applications/Adobe Desktop Common/ADU/UPI/managedplugininstaller";
         private readonly TemporaryDirectory directory = new TemporaryDirectory();
         private readonly String plugin;
         private readonly String installed = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Adobe", "CEP", "extensions", "com.example.tool");
 
         public UpiaWrapperTests()
         {
-            const String installer = "/Applications/Adobe Desktop Common/ADU/UPI/managedplugininstaller";
-            Directory.CreateDirectory(Path.GetDirectoryName(installer));
-            File.Copy(Path.Combine(AdobeInstallation.RepositoryDirectory, "stubs", "managedplugininstaller"), installer, true);
+            Directory.CreateDirectory(Path.GetDirectoryName(Installer));
+            File.Copy(Path.Combine(AdobeInstallation.RepositoryDirectory, "stubs", "managedplugininstaller"), Installer, true);
 
             var content = Directory.CreateDirectory(Path.Combine(this.directory.DirectoryPath, "content"));
             File.WriteAllText(Path.Combine(content.FullName, "manifest.xml"), "<ExtensionManifest />");
@@ -50,6 +51,16 @@ namespace Zalbevan.Tests
             Assert.True(UpiaWrapper.InstallPlugin($"\"{this.plugin}\"", out code));
             Assert.True(Directory.Exists(this.installed));
             Assert.True(UpiaWrapper.UninstallPlugin("\"com.example.tool\"", out code));
+        }
+
+        [Fact]
+        public void AnInstallerThatFillsBothPipes_DoesNotStall()
+        {
+            // More than a pipe's buffer on standard output and on standard error.
+            File.WriteAllText(Installer, "#!/bin/sh\nyes 'Installing' | head -n 20000\nyes 'Log' | head -n 40000 >&2\n");
+            var install = Task.Run(() => UpiaWrapper.InstallPlugin(this.plugin, out var code) && code == 0);
+            Assert.True(install.Wait(TimeSpan.FromSeconds(30)));
+            Assert.True(install.Result);
         }
     }
 }
