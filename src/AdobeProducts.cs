@@ -346,9 +346,9 @@ public class AdobeProducts
 
     private string GetAmtConfigFilePath()
         => Path.Combine(
-            Helpers.IsMacintosh() ? Path.Combine("~", @"Library\Application Support") : Path.Combine(Win32Helpers.GetProgramFiles32(), "Common Files"),
+            Helpers.IsMacintosh() ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Application Support") : Path.Combine(Win32Helpers.GetProgramFiles32(), "Common Files"),
             "Adobe",
-            @"AMT\config",
+            "AMT", "config",
             "database.sqlite"
         );
 
@@ -423,8 +423,8 @@ public class AdobeProducts
 
     private string GetUcfPackagesFolder()
      => Path.Combine(
-                Helpers.IsMacintosh() ? Path.Combine("~", "Library/Application Support") : Path.Combine(Win32Helpers.GetProgramFiles32(), "Common Files"),
+                Helpers.IsMacintosh() ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Application Support") : Path.Combine(Win32Helpers.GetProgramFiles32(), "Common Files"),
                 "Adobe",
-                @"OOBE\PDApp"
+                "OOBE", "PDApp"
             );
 }
