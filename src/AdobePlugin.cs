@@ -35,6 +35,8 @@ namespace Zalbevan
         /// </summary>
         public override void Unload()
         {
+            this.ClientApplication.ApplicationStopped -= this.OnApplicationStopped;
+            this.ResetConnection();
         }
 
         public override void RunCommand(String commandName, String parameter)
@@ -85,8 +87,9 @@ namespace Zalbevan
             this.projectPath = Path.Combine(this.GetPluginDataDirectory(), "ConnectionPort.txt");
 
             // Clears any client or URL from an earlier load before subscribing to the stopped
-            // event.
+            // event, once however often the plugin is loaded.
             this.ResetConnection();
+            this.ClientApplication.ApplicationStopped -= this.OnApplicationStopped;
             this.ClientApplication.ApplicationStopped += this.OnApplicationStopped;
         }
 
@@ -175,9 +178,10 @@ namespace Zalbevan
             try
             {
                 Tracer.Trace($"SendToServer: Sending script {script.Length} bytes to {this.serverUrl}");
-                // Blocks on the async call; any HTTP status counts as success because the status
-                // code is never checked, only exceptions fail.
+                // Blocks on the async call; an HTTP error status throws, and fails like any other
+                // exception.
                 var response = this.Http.PostAsync(this.serverUrl, new StringContent(script)).Result;
+                response.EnsureSuccessStatusCode();
                 result = response.Content.ReadAsStringAsync().Result;
                 Tracer.Trace("SendToServer: Result: " + result);
                 return true;
@@ -212,8 +216,8 @@ namespace Zalbevan
             try
             {
                 Tracer.Trace("InstallCepPanel: Installing CEP extension.");
-                // Uninstall first so extraction starts from an empty folder; it returns true even
-                // when removal fails and only logs.
+                // Uninstall first so extraction starts from an empty folder; its result is not
+                // checked, as a folder left behind is removed again below.
                 this.UninstallCepPanel();
 
                 var zipFileName = $"{CepPanelPluginName}.zip";
@@ -279,6 +283,7 @@ namespace Zalbevan
             catch (Exception ex)
             {
                 Tracer.Warning("Exception when removing CEP Panel: ", ex);
+                return false;
             }
             Tracer.Trace("Finished removing CEP Panel");
             return true;
