@@ -54,13 +54,11 @@ namespace Zalbevan.Tests
         }
 
         [Fact]
-        public void AnInstallerThatFillsBothPipes_DoesNotStall()
+        public async Task AnInstallerThatFillsBothPipes_DoesNotStall()
         {
             // More than a pipe's buffer on standard output and on standard error.
             File.WriteAllText(Installer, "#!/bin/sh\nyes 'Installing' | head -n 20000\nyes 'Log' | head -n 40000 >&2\n");
-            var install = Task.Run(() => UpiaWrapper.InstallPlugin(this.plugin, out var code) && code == 0);
-            Assert.True(install.Wait(TimeSpan.FromSeconds(30)));
-            Assert.True(install.Result);
+            Assert.True(await Task.Run(() => UpiaWrapper.InstallPlugin(this.plugin, out var code) && code == 0).WaitAsync(TimeSpan.FromSeconds(30)));
         }
     }
 }
