@@ -31,7 +31,7 @@ public class AdobeProducts
     /// <summary>Reads installed Adobe products - root method that is normally only called internally</summary>
     public int Read()
     {
-        StringBuilder tracer = null;
+        StringBuilder productDump = null;
         this._products.Clear();
         try
         {
@@ -43,15 +43,15 @@ public class AdobeProducts
             // every instance.
             if (!_isWritten)
             {
-                tracer = new();
-                tracer.AppendLine($@"  Read Products  ");
+                productDump = new();
+                productDump.AppendLine("  Read Products  ");
                 foreach (var product in this._products)
                 {
-                    tracer.AppendLine($@"{product.SapCode}, {product.IsVisible}, {product.ProductVersion}, {product.BuildVersion}, {product.DisplayName}, {product.DisplayName}, {product.ProcessName}, {product.BundleName}, {product.Language}, {product.InstallationDirectory}, {product.ExecutableFilePath}");
+                    productDump.AppendLine($@"{product.SapCode}, {product.IsVisible}, {product.ProductVersion}, {product.BuildVersion}, {product.DisplayName}, {product.DisplayName}, {product.ProcessName}, {product.BundleName}, {product.Language}, {product.InstallationDirectory}, {product.ExecutableFilePath}");
                 }
 
                 Tracer.Trace($"{this._products.Count} products read by AdobeProducts::Read");
-                Tracer.WriteLine(tracer.ToString());
+                Tracer.WriteLine(productDump.ToString());
                 _isWritten = true;
             }
         }
@@ -66,9 +66,9 @@ public class AdobeProducts
     /// Matching products are returned newest version first, so GetProduct gives the highest
     /// version.
     /// </summary>
-    private IEnumerable<AdobeProduct> GetProductsImpl(string productId)
+    private IEnumerable<AdobeProduct> GetProductsImpl(string sapCode)
         => this._products
-            .Where(m => this.MatchesSapCode(m.SapCode, productId))
+            .Where(m => this.MatchesSapCode(m.SapCode, sapCode))
             .OrderByDescending(m => this.PadVersion(m.ProductVersion));
 
     /// <summary>
@@ -96,10 +96,10 @@ public class AdobeProducts
     /// A SAP code also matches the same code followed by "B" or "F", so asking for "X" returns "X",
     /// "XB" and "XF".
     /// </summary>
-    private bool MatchesSapCode(string pattern, string productId)
-        => pattern.EqualsNoCase(productId)
-           || pattern.EqualsNoCase(productId + "B")
-           || pattern.EqualsNoCase(productId + "F");
+    private bool MatchesSapCode(string productSapCode, string sapCode)
+        => productSapCode.EqualsNoCase(sapCode)
+           || productSapCode.EqualsNoCase(sapCode + "B")
+           || productSapCode.EqualsNoCase(sapCode + "F");
 
     #endregion
 
@@ -122,21 +122,21 @@ public class AdobeProducts
     }
 
     /// <summary>
-    /// Columns 0 to 2 hold the app id, SAP code and app name; if any is missing or empty all three
-    /// come back null.
+    /// Columns 0 to 2 hold the SAP code, product version and processor family; if any is missing or
+    /// empty all three come back null.
     /// </summary>
-    internal static (string amtConfigFileAppId, string productSapCode, string amtConfigFileAppName) ExtractKeyFields(Field[] fields)
+    internal static (string sapCode, string productVersion, string processorFamily) ExtractKeyFields(Field[] fields)
     {
-        var configFileAppId = fields[0].Value as string;
-        var sapCode = fields[1].Value as string;
-        var configFileAppName = fields[2].Value as string;
-        if (string.IsNullOrEmpty(configFileAppId)
-            || string.IsNullOrEmpty(sapCode)
-            || string.IsNullOrEmpty(configFileAppName))
+        var sapCode = fields[0].Value as string;
+        var productVersion = fields[1].Value as string;
+        var processorFamily = fields[2].Value as string;
+        if (string.IsNullOrEmpty(sapCode)
+            || string.IsNullOrEmpty(productVersion)
+            || string.IsNullOrEmpty(processorFamily))
         {
             return (null, null, null);
         }
-        return (configFileAppId, sapCode, configFileAppName);
+        return (sapCode, productVersion, processorFamily);
     }
 
     /// <summary>
@@ -144,19 +144,18 @@ public class AdobeProducts
     /// </summary>
     internal static string BuildKey(Field[] fields)
     {
-        var (id, sapCode, name) = ExtractKeyFields(fields);
-        if (id is null)
+        var (sapCode, productVersion, processorFamily) = ExtractKeyFields(fields);
+        if (sapCode is null)
         {
             return null;
         }
-        return $"{id}|{sapCode}|{name}";
+        return $"{sapCode}|{productVersion}|{processorFamily}";
     }
 
     private AdobeProduct GetProductByAppId(string appId)
     {
-        var targetAppId = appId;
         return this._products
-            .FirstOrDefault(m => m.AmtConfigAppId.EqualsNoCase(targetAppId));
+            .FirstOrDefault(m => m.AmtConfigAppId.EqualsNoCase(appId));
     }
 
     #endregion
@@ -167,24 +166,24 @@ public class AdobeProducts
     /// </summary>
     public static string GetProductInfo(string sapCode = null)
     {
-        var builder = new AdobeProducts();
-        builder.Read();
+        var adobeProducts = new AdobeProducts();
+        adobeProducts.Read();
 
-        var myProducts = string.IsNullOrEmpty(sapCode)
-            ? builder.GetProducts()
-            : builder.GetProducts(sapCode);
+        var products = string.IsNullOrEmpty(sapCode)
+            ? adobeProducts.GetProducts()
+            : adobeProducts.GetProducts(sapCode);
         var result = new StringBuilder();
         result.AppendLine("=========================");
         if (string.IsNullOrEmpty(sapCode))
         {
-            result.AppendLine($"{myProducts.Length} my products");
+            result.AppendLine($"{products.Length} my products");
         }
         else
         {
-            result.AppendLine($"{myProducts.Length} my products (SAP code filter: '{sapCode}')");
+            result.AppendLine($"{products.Length} my products (SAP code filter: '{sapCode}')");
         }
         result.AppendLine("=========================");
-        foreach (var product in myProducts)
+        foreach (var product in products)
         {
             result.AppendLine($"SapCode: {product.SapCode}");
             result.AppendLine($"ProcessorFamily: {product.ProcessorFamily}");
@@ -227,15 +226,15 @@ public class AdobeProducts
             {
                 sqliteFileReader.TableRecordRead += (sender, e) =>
                 {
-                    // A later product_def row with the same id, SAP code and name replaces the
-                    // earlier entry, so each key keeps only its last row.
+                    // A later product_def row with the same SAP code, version and processor family
+                    // replaces the earlier entry, so each key keeps only its last row.
                     var key = BuildKey(e.Fields);
                     if (key is null)
                     {
                         return;
                     }
-                    var (configFileAppId, sapCode, configFileAppName) = ExtractKeyFields(e.Fields);
-                    filteredProducts[key] = new AdobeProduct(configFileAppId, sapCode, configFileAppName);
+                    var (sapCode, productVersion, processorFamily) = ExtractKeyFields(e.Fields);
+                    filteredProducts[key] = new AdobeProduct(sapCode, productVersion, processorFamily);
                 };
                 sqliteFileReader.ReadTable("product_def");
             }
@@ -303,18 +302,18 @@ public class AdobeProducts
                 var exeValue = product.Value.ExecutableFilePath ?? product.Value.InstallDir;
                 // A path containing "LanguagePacks" is cut after that word; e.g.
                 // "C:\App\LanguagePacks\x" becomes "C:\App\LanguagePacks".
-                var idx2 = exeValue?.IndexOf("LanguagePacks") ?? -1;
-                if (idx2 > 0)
+                var languagePacksIndex = exeValue?.IndexOf("LanguagePacks") ?? -1;
+                if (languagePacksIndex > 0)
                 {
-                    exeValue = exeValue.Substring(0, idx2 + 13);
+                    exeValue = exeValue.Substring(0, languagePacksIndex + 13);
                 }
 
                 // Everything after the first ".exe" is dropped, so "C:\App\Photo.exe /x" becomes
                 // "C:\App\Photo.exe"; a match at index 0 is left alone.
-                var idx3 = exeValue?.IndexOf(@".exe") ?? -1;
-                if (idx3 > 0)
+                var exeIndex = exeValue?.IndexOf(@".exe") ?? -1;
+                if (exeIndex > 0)
                 {
-                    exeValue = exeValue.Substring(0, idx3 + 4);
+                    exeValue = exeValue.Substring(0, exeIndex + 4);
                 }
 
                 if (!string.IsNullOrEmpty(exeValue))
