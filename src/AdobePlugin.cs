@@ -6,7 +6,7 @@ namespace Zalbevan
 
     public abstract class AdobePlugin : Plugin
     {
-        private String projectPath;
+        private String connectionPortFilePath;
         private HttpClient httpClient;
         private String serverUrl;
         private Int32 port;
@@ -73,8 +73,8 @@ namespace Zalbevan
 
         protected Boolean CepPanelInstalled()
         {
-            var adobeDirectory = this.GetAdobeDirectory();
-            var installationPath = Path.Combine(adobeDirectory, CepPanelPluginName);
+            var extensionsDirectory = this.GetCepExtensionsDirectory();
+            var installationPath = Path.Combine(extensionsDirectory, CepPanelPluginName);
             return Directory.Exists(installationPath);
         }
 
@@ -84,7 +84,7 @@ namespace Zalbevan
 
         private void Init()
         {
-            this.projectPath = Path.Combine(this.GetPluginDataDirectory(), "ConnectionPort.txt");
+            this.connectionPortFilePath = Path.Combine(this.GetPluginDataDirectory(), "ConnectionPort.txt");
 
             // Clears any client or URL from an earlier load before subscribing to the stopped
             // event, once however often the plugin is loaded.
@@ -97,17 +97,17 @@ namespace Zalbevan
             => this.NewConnection?.Invoke(this, e);
 
         /// <summary>
-        /// Resets tthe CEP connection.
+        /// Resets the CEP connection.
         /// </summary>
         private void ResetConnectionFile()
         {
             // The connection is reset only when the port file existed, so a stop with no file
             // leaves the current client in place.
-            if (!String.IsNullOrEmpty(this.projectPath) && File.Exists(this.projectPath))
+            if (!String.IsNullOrEmpty(this.connectionPortFilePath) && File.Exists(this.connectionPortFilePath))
             {
                 try
                 {
-                    File.Delete(this.projectPath);
+                    File.Delete(this.connectionPortFilePath);
                 }
                 catch (Exception ex)
                 {
@@ -205,10 +205,10 @@ namespace Zalbevan
         }
 
         /// <summary>
-        /// Gets the Adobe path.
+        /// Gets the folder that Adobe applications load CEP extensions from.
         /// </summary>
-        /// <returns>Adobe path.</returns>
-        private String GetAdobeDirectory()
+        /// <returns>CEP extensions folder.</returns>
+        private String GetCepExtensionsDirectory()
             => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Adobe", "CEP", "extensions");
 
         protected Boolean InstallCepPanel()
@@ -222,20 +222,20 @@ namespace Zalbevan
 
                 var zipFileName = $"{CepPanelPluginName}.zip";
                 var assembly = System.Reflection.Assembly.GetExecutingAssembly();
-                var cep = assembly.FindFile($"CepPanel/{zipFileName}");
-                if (String.IsNullOrEmpty(cep))
+                var zipResourceName = assembly.FindFile($"CepPanel/{zipFileName}");
+                if (String.IsNullOrEmpty(zipResourceName))
                 {
                     Tracer.Warning("Could not find CEP Panel zip file.");
                     return false;
                 }
 
-                var adobeDirectory = this.GetAdobeDirectory();
+                var extensionsDirectory = this.GetCepExtensionsDirectory();
                 using (var tmp = new TemporaryDirectory())
                 {
                     var zipTmp = Path.Combine(tmp.DirectoryPath, zipFileName);
-                    AssemblyExtensions.ExtractFile(assembly, cep, zipTmp);
+                    assembly.ExtractFile(zipResourceName, zipTmp);
 
-                    var installDirectory = Path.Combine(adobeDirectory, CepPanelPluginName);
+                    var installDirectory = Path.Combine(extensionsDirectory, CepPanelPluginName);
 
                     if (Directory.Exists(installDirectory))
                     {
@@ -272,8 +272,8 @@ namespace Zalbevan
             Tracer.Trace("Check if the CEP Panel is installed");
             try
             {
-                var adobeDirectory = this.GetAdobeDirectory();
-                var installDirectory = Path.Combine(adobeDirectory, CepPanelPluginName);
+                var extensionsDirectory = this.GetCepExtensionsDirectory();
+                var installDirectory = Path.Combine(extensionsDirectory, CepPanelPluginName);
                 if (Directory.Exists(installDirectory))
                 {
                     Tracer.Trace($"Removing folder: {installDirectory}");
@@ -294,14 +294,14 @@ namespace Zalbevan
             try
             {
                 Tracer.Trace($"ReadConnectionPort: Reading port: {port}");
-                if (!File.Exists(this.projectPath))
+                if (!File.Exists(this.connectionPortFilePath))
                 {
                     Tracer.Warning("ReadConnectionPort: Connection port file not found");
                     return false;
                 }
 
                 // The file holds one integer port number; surrounding whitespace is allowed.
-                if (!Int32.TryParse(File.ReadAllText(this.projectPath).Trim(), out var p))
+                if (!Int32.TryParse(File.ReadAllText(this.connectionPortFilePath).Trim(), out var p))
                 {
                     Tracer.Warning("ReadConnectionPort: Could not parse value");
                     return false;
@@ -358,7 +358,7 @@ namespace Zalbevan
         {
             // One lock serialises every parameter set, so a slow readFunction for one name delays
             // all others.
-            lock (this.gpaMutex)
+            lock (this.cachedParametersLock)
             {
                 var contents = "";
                 // With a non-empty in-memory set, the source is read at most until one non-empty
@@ -469,7 +469,7 @@ namespace Zalbevan
         private void OnApplicationStopped(Object sender, ClientApplicationChangedEventArgs e)
             => this.ResetConnectionFile();
 
-        private readonly Object gpaMutex = new Object();
+        private readonly Object cachedParametersLock = new Object();
 
         #endregion
     }
