@@ -46,8 +46,7 @@ namespace Zalbevan
             // The name is forced to an ".exe" extension and searched recursively, so the first
             // match anywhere under the installation directory wins.
             name = Path.ChangeExtension(name, ".exe");
-            var exe = new DirectoryInfo(path).GetFiles(name, SearchOption.AllDirectories).FirstOrDefault();
-            var executable = exe?.FullName;
+            var executable = new DirectoryInfo(path).GetFiles(name, SearchOption.AllDirectories).FirstOrDefault()?.FullName;
             if (String.IsNullOrEmpty(executable))
             {
                 Tracer.Warning("AdobeClientApplication.GetExecutablePath: Executable not found");

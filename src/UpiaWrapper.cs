@@ -57,7 +57,7 @@ namespace Zalbevan
             using var upiaProcess = Process.Start(processStartInfo);
             if (upiaProcess == null)
             {
-                Tracer.Error($"Couldn't start UPIA");
+                Tracer.Error("Couldn't start UPIA");
                 return Failed(out errorCode);
             }
             // Both pipes are drained while the installer runs, so a full pipe buffer cannot stall
